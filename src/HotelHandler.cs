@@ -832,8 +832,8 @@ namespace Handler
 
                 if (Type.ToLower() == "agent")
                 {
-                    Core.WCFCache.Current["Credential"] = null;
-                    Core.WCFCache.Current["AgentSupplierMapping"] = null;
+                    Core.WCFCache.Current.RemoveAll("Credential_");
+                    Core.WCFCache.Current.RemoveAll("AgentSupplierMapping_");
                 }
                 else if (Type.ToLower() == "markup")
                 {
