@@ -31,14 +31,18 @@ namespace HotelCoordinator
                 return Common.Serialize(new HotelSearchRS
                 {
                     TraceId = pRequest.TraceId,
-                    Hotels = offers.GroupBy(o => o.HotelId).Select(g => g.OrderBy(o => o.Room.TotalPrice).First()).Select(o => new HotelType
+                    Hotels = offers.GroupBy(o => o.HotelId).Select(g => g.OrderBy(o => o.Room.TotalPrice).First()).Select(o =>
                     {
-                        HotelId = o.HotelId,
-                        HotelName = Hotel(hotels, o.HotelId)?.Field<string>("HotelName"),
-                        StarRating = Hotel(hotels, o.HotelId)?.Field<string>("StarRating"),
-                        Price = o.Room.TotalPrice,
-                        Currency = o.Room.Currency,
-                        SourceId = o.SourceId
+                        DataRow hotel = Hotel(hotels, o.HotelId);
+                        return new HotelType
+                        {
+                            HotelId = o.HotelId,
+                            HotelName = hotel?.Field<string>("HotelName"),
+                            StarRating = hotel?.Field<string>("StarRating"),
+                            Price = o.Room.TotalPrice,
+                            Currency = o.Room.Currency,
+                            SourceId = o.SourceId
+                        };
                     }).ToArray()
                 });
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using Core;
-using Handler;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -111,6 +110,18 @@ namespace Handler.Tests
         }
 
         [Fact]
+        public void CacheEntriesExpireUnlessReadWithinASlidingTime()
+        {
+            WCFCache.Current.Insert("fixed", 1, TimeSpan.FromMilliseconds(300), false);
+            WCFCache.Current.Insert("sliding", 1, TimeSpan.FromMilliseconds(300), true);
+            System.Threading.Thread.Sleep(200);
+            Assert.NotNull(WCFCache.Current["sliding"]);
+            System.Threading.Thread.Sleep(200);
+            Assert.Null(WCFCache.Current["fixed"]);
+            Assert.NotNull(WCFCache.Current["sliding"]);
+        }
+
+        [Fact]
         public void SearchRequestRulesAnswerTheirMessages()
         {
             Assert.Contains("Invalid Request. Request is not completed.", Search(city: null));
@@ -157,6 +168,7 @@ namespace Handler.Tests
             Assert.Contains("<Start>" + DateTime.Today.AddDays(27).ToString("yyyy-MM-dd") + "</Start>", answer);
             Assert.Contains("OR-1001-01", Audit.FetchHotelXml("Rooms/ParseRS_P1_Orbit", ""));
             Assert.DoesNotContain("OR-1001-01", Audit.FetchHotelXml("Rooms/ParseRS_P1_Atlas", ""));
+            Assert.Contains("<ShortText>Hotel 3001 is not in city 1.</ShortText>", Price("P2", "3001"));
         }
 
         [Fact]
@@ -203,10 +215,10 @@ namespace Handler.Tests
         [Fact]
         public void BookingIsRefusedWithoutTheRights()
         {
-            string code = Code(Price("N1"), "AT-1001-01");
-            Assert.Contains("because your account do not have sufficient rights.", Book("HotelBookRQ", "N1", code, "viewer", "pass2"));
+            string rooms = Price("N1");
+            Assert.Contains("because your account do not have sufficient rights.", Book("HotelBookRQ", "N1", Code(rooms, "AT-1001-01"), "viewer", "pass2"));
             // AT-1001-02 is non-refundable: its deadline is today
-            Assert.Contains("as it is under cancellation", Book("HotelBookRQ", "N1", Code(Price("N1"), "AT-1001-02")));
+            Assert.Contains("as it is under cancellation", Book("HotelBookRQ", "N1", Code(rooms, "AT-1001-02")));
         }
 
         [Fact]
