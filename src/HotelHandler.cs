@@ -56,7 +56,7 @@ namespace Handler
 
                                 timer1.Stop();
                                 Audit.SaveClient(searchRequest.TraceId + "_Timer", "ValidateSearchRequest " + timer1.ElapsedMilliseconds.ToString(), searchRequest.EchoToken);
-                                timer1.Start();
+                                timer1.Restart();
                                 searchRequest.Agent = Helper.CheckAuthentication(searchRequest.GeneralInfo.UserName, searchRequest.GeneralInfo.Password);
                                 timer1.Stop();
                                 Audit.SaveClient(searchRequest.TraceId + "_Timer", "CheckAuthentication " + timer1.ElapsedMilliseconds.ToString(), searchRequest.EchoToken);
@@ -209,13 +209,14 @@ namespace Handler
                     {
                         Core.Audit.Add(pRequest.TraceId, EventType.Exception.ToString(), "Exception while loading city data", ex.ToString() + " | Request:-" + Common.Serialize(pRequest));
                         result = Helper.SerializeError(ex.Message, pRequest.TraceId);
+                        return result;
                     }
                     #endregion
 
                     if (string.IsNullOrEmpty(pRequest.GeneralInfo.RequestedCurrency))
                         pRequest.GeneralInfo.RequestedCurrency = Helper.GetCurrency(pRequest.Request.HotelCity.CountryCode);
 
-                    timer1.Start();
+                    timer1.Restart();
                     pRequest.AgentSupplierMapping = Helper.GetAgentSupplierMapping(pRequest.Agent.AgentId);
                     timer1.Stop();
                     Audit.SaveClient(pRequest.TraceId + "_Timer", "AgentSupplierMapping " + timer1.ElapsedMilliseconds.ToString(), pRequest.TraceId);
@@ -226,12 +227,12 @@ namespace Handler
                     }
                     bool restrictedSupplierCheck = ConfigurationManager.AppSettings["IsRestrictedSuppliersCheckEnabled"].ToString().Equals("true", StringComparison.OrdinalIgnoreCase);
 
-                    timer1.Start();
+                    timer1.Restart();
                     pRequest.Markup = Helper.GetMarkup(pRequest.Agent.MarkupLevel);
                     timer1.Stop();
                     Audit.SaveClient(pRequest.TraceId + "_Timer", "Markup " + timer1.ElapsedMilliseconds.ToString(), pRequest.TraceId);
 
-                    timer1.Start();
+                    timer1.Restart();
                     pRequest.CurrencyConversion = Helper.GetConversionRate(pRequest.GeneralInfo.RequestedCurrency);
                     timer1.Stop();
                     Audit.SaveClient(pRequest.TraceId + "_Timer", "CurrencyConversion " + timer1.ElapsedMilliseconds.ToString(), pRequest.TraceId);
@@ -249,7 +250,7 @@ namespace Handler
 
                 #region Coordinator
                 Coordinator coordinator = new Coordinator();
-                timer1.Start();
+                timer1.Restart();
                 result = coordinator.ThreadSearch(pRequest);
 
                 timer1.Stop();
@@ -450,7 +451,7 @@ namespace Handler
                     string supplierRef = myHubService.GetSupplierReference("<hub-username>", "<hub-password>", CancelRequest.FileBookingId, "Accommodation");
 
                     XmlDocument doc = new XmlDocument();
-                    doc.LoadXml(supplierRef.Replace(" & ", " &amp; ").Replace("&", "&amp;"));
+                    doc.LoadXml(Regex.Replace(supplierRef.Replace(" & ", " &amp; "), "&(?!(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", "&amp;"));
                     if (doc != null && !supplierRef.ToLower().Contains("failure") && doc.SelectSingleNode("Root/APIReferenceNo") != null && !string.IsNullOrEmpty(doc.SelectSingleNode("Root/APIReferenceNo").InnerText))
                     {
                         var strArray = doc.SelectSingleNode("Root/APIReferenceNo").InnerText.Split('^');
