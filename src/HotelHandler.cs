@@ -451,7 +451,7 @@ namespace Handler
                     string supplierRef = myHubService.GetSupplierReference("<hub-username>", "<hub-password>", CancelRequest.FileBookingId, "Accommodation");
 
                     XmlDocument doc = new XmlDocument();
-                    doc.LoadXml(Regex.Replace(supplierRef.Replace(" & ", " &amp; "), "&(?!(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", "&amp;"));
+                    doc.LoadXml(Regex.Replace(supplierRef, "&(?!(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", "&amp;"));
                     if (doc != null && !supplierRef.ToLower().Contains("failure") && doc.SelectSingleNode("Root/APIReferenceNo") != null && !string.IsNullOrEmpty(doc.SelectSingleNode("Root/APIReferenceNo").InnerText))
                     {
                         var strArray = doc.SelectSingleNode("Root/APIReferenceNo").InnerText.Split('^');
