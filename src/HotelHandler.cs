@@ -82,14 +82,14 @@ namespace Handler
                             break;
                        case "CheckRatesRQ":
                             CheckRatesRQ checkRequest = Common.Deserialize<CheckRatesRQ>(pRequest);
-                            Audit.SaveXml("CommonRQ/" + ((HotelBookingEngine.HotelBookRQ)checkRequest).TraceId + "_CheckRatesRQ", pRequest, "");
-                            Audit.SaveClient(((HotelBookingEngine.HotelBookRQ)checkRequest).TraceId, pRequest, "CheckRatesRQ");
-                            if (string.IsNullOrEmpty(((HotelBookingEngine.HotelBookRQ)checkRequest).GeneralInfo.RequestedCurrency))
-                                ((HotelBookingEngine.HotelBookRQ)checkRequest).GeneralInfo.RequestedCurrency = "GBP";
-                            ((HotelBookingEngine.HotelBookRQ)checkRequest).Agent = Helper.CheckAuthentication(((HotelBookingEngine.HotelBookRQ)checkRequest).GeneralInfo.UserName, ((HotelBookingEngine.HotelBookRQ)checkRequest).GeneralInfo.Password);
+                            Audit.SaveXml("CommonRQ/" + checkRequest.TraceId + "_CheckRatesRQ", pRequest, "");
+                            Audit.SaveClient(checkRequest.TraceId, pRequest, "CheckRatesRQ");
+                            if (string.IsNullOrEmpty(checkRequest.GeneralInfo.RequestedCurrency))
+                                checkRequest.GeneralInfo.RequestedCurrency = "GBP";
+                            checkRequest.Agent = Helper.CheckAuthentication(checkRequest.GeneralInfo.UserName, checkRequest.GeneralInfo.Password);
                             result = CheckRates(checkRequest);
 
-                            Audit.SaveClient(((HotelBookingEngine.HotelBookRQ)checkRequest).TraceId, result, "CheckRatesRS");
+                            Audit.SaveClient(checkRequest.TraceId, result, "CheckRatesRS");
                             break;
                         case "HotelBookRQ":
                             HotelBookRQ BookRequest = Common.Deserialize<HotelBookRQ>(pRequest);
@@ -271,25 +271,25 @@ namespace Handler
         public string CheckRates(CheckRatesRQ checkRequest)
         {
 
-            ((HotelBookingEngine.HotelRefType)((HotelBookingEngine.HotelBookRQ)(checkRequest)).Accommodation).SourceId = Convert.ToInt32(((HotelBookingEngine.HotelBookRQ)(checkRequest)).Accommodation.RoomTypeCode.Replace("{", "|").Split('^')[((HotelBookingEngine.HotelBookRQ)(checkRequest)).Accommodation.RoomTypeCode.Replace("{", "|").Split('^').Length - 1].Split('|')[((HotelBookingEngine.HotelBookRQ)(checkRequest)).Accommodation.RoomTypeCode.Replace("{", "|").Split('^')[((HotelBookingEngine.HotelBookRQ)(checkRequest)).Accommodation.RoomTypeCode.Replace("{", "|").Split('^').Length - 1].Split('|').Length - 2].ToString());
+            checkRequest.Accommodation.SourceId = Convert.ToInt32(checkRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('^')[checkRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('^').Length - 1].Split('|')[checkRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('^')[checkRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('^').Length - 1].Split('|').Length - 2].ToString());
             string result = string.Empty;
             try
             {
-                Audit.Add(((HotelBookingEngine.HotelBookRQ)(checkRequest)).TraceId, EventType.CheckRateRequest.ToString(), "CheckRateRequest", Common.Serialize(checkRequest));
+                Audit.Add(checkRequest.TraceId, EventType.CheckRateRequest.ToString(), "CheckRateRequest", Common.Serialize(checkRequest));
 
-                ((HotelBookingEngine.HotelBookRQ)(checkRequest)).AgentSupplierMapping = Helper.GetAgentSupplierMapping(((HotelBookingEngine.HotelBookRQ)(checkRequest)).Agent.AgentId);
-                ((HotelBookingEngine.HotelBookRQ)(checkRequest)).Markup = Helper.GetMarkup(((HotelBookingEngine.HotelBookRQ)(checkRequest)).Agent.MarkupLevel);
-                ((HotelBookingEngine.HotelBookRQ)(checkRequest)).CurrencyConversion = Helper.GetConversionRate(((HotelBookingEngine.HotelBookRQ)(checkRequest)).GeneralInfo.RequestedCurrency);
+                checkRequest.AgentSupplierMapping = Helper.GetAgentSupplierMapping(checkRequest.Agent.AgentId);
+                checkRequest.Markup = Helper.GetMarkup(checkRequest.Agent.MarkupLevel);
+                checkRequest.CurrencyConversion = Helper.GetConversionRate(checkRequest.GeneralInfo.RequestedCurrency);
 
                 HotelCoordinator.Coordinator coord = new HotelCoordinator.Coordinator();
                 result = coord.CheckRates(checkRequest);
             }
             catch (Exception ex)
             {
-                Core.Audit.Add(((HotelBookingEngine.HotelBookRQ)(checkRequest)).TraceId, EventType.Exception.ToString(), "exception while hotel booking", ex.ToString() + " | Request:-" + Common.Serialize(checkRequest));
-                result = Helper.SerializeError(ex.Message, ((HotelBookingEngine.HotelBookRQ)(checkRequest)).TraceId);
+                Core.Audit.Add(checkRequest.TraceId, EventType.Exception.ToString(), "exception while hotel booking", ex.ToString() + " | Request:-" + Common.Serialize(checkRequest));
+                result = Helper.SerializeError(ex.Message, checkRequest.TraceId);
             }
-            Core.Audit.Add(((HotelBookingEngine.HotelBookRQ)(checkRequest)).TraceId, EventType.CheckRateResponse.ToString(), "CheckRateResponse", result);
+            Core.Audit.Add(checkRequest.TraceId, EventType.CheckRateResponse.ToString(), "CheckRateResponse", result);
 
             return result;
         }
@@ -297,7 +297,7 @@ namespace Handler
         public string Book(HotelBookRQ BookRequest)
         {
 
-            ((HotelBookingEngine.HotelRefType)(BookRequest).Accommodation).SourceId = Convert.ToInt32(BookRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('|')[BookRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('|').Length - 2].ToString());
+            BookRequest.Accommodation.SourceId = Convert.ToInt32(BookRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('|')[BookRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('|').Length - 2].ToString());
 
             string result = string.Empty;
             string FileBookingId = string.Empty;
@@ -310,7 +310,6 @@ namespace Handler
 
                     BookRequest.AgentSupplierMapping = Helper.GetAgentSupplierMapping(BookRequest.Agent.AgentId);
                     BookRequest.Markup = Helper.GetMarkup(BookRequest.Agent.MarkupLevel);
-                    ((HotelBookingEngine.HotelRefType)(BookRequest).Accommodation).SourceId = ((HotelBookingEngine.HotelRefType)(BookRequest).Accommodation).SourceId;
 
                     Audit.Add(BookRequest.TraceId, EventType.BookRequest.ToString(), "BookRequest", "Request:-" + Common.Serialize(BookRequest));
                     BookRequest.CurrencyConversion = Helper.GetConversionRate(BookRequest.GeneralInfo.RequestedCurrency);
@@ -361,7 +360,7 @@ namespace Handler
                             if (!string.IsNullOrEmpty(BookResponse.SupplierRef))
                             {
                                 if (!BookRequest.Accommodation.IsHoldBooking)
-                                    myHubService.UpdateSupplierReference("<hub-username>", "<hub-password>", FileBookingId.Split(',')[0], BookRequest.BookingId, ((HotelBookingEngine.HotelRefType)(BookRequest.Accommodation)).SourceId.ToString() + "^" + ((HotelBookingEngine.HotelSource)((HotelBookingEngine.HotelRefType)(BookRequest.Accommodation)).SourceId).ToString() + "^" + BookResponse.SupplierRef, false);
+                                    myHubService.UpdateSupplierReference("<hub-username>", "<hub-password>", FileBookingId.Split(',')[0], BookRequest.BookingId, BookRequest.Accommodation.SourceId.ToString() + "^" + ((HotelBookingEngine.HotelSource)BookRequest.Accommodation.SourceId).ToString() + "^" + BookResponse.SupplierRef, false);
                                 else
                                 {
                                     IUHoldBooking(BookRequest, ref BookResponse);
@@ -588,7 +587,7 @@ namespace Handler
         private string SaveBooking(HotelBookRQ BookRequest)
         {
             string result = string.Empty;
-            result = Audit.FetchHotelXml("Rooms/ParseRS_" + BookRequest.TraceId + "_" + ((HotelBookingEngine.HotelSource)((HotelBookingEngine.HotelRefType)(BookRequest).Accommodation).SourceId).ToString(), "");
+            result = Audit.FetchHotelXml("Rooms/ParseRS_" + BookRequest.TraceId + "_" + ((HotelBookingEngine.HotelSource)BookRequest.Accommodation.SourceId).ToString(), "");
 
             if (!string.IsNullOrEmpty(result))
             {
@@ -662,7 +661,7 @@ namespace Handler
                 hotel._address = Room.Address;
                 hotel._fax = Room.FaxNo;
                 hotel._hotelName = Room.HotelName;
-                hotel.SupplierId = Convert.ToInt32(BookRequest.AgentSupplierMapping.Where(x => x.SupplierCode.ToUpper() == ((HotelBookingEngine.HotelSource1)((HotelBookingEngine.HotelRefType)(BookRequest.Accommodation)).SourceId).ToString()).FirstOrDefault().SupplierId);
+                hotel.SupplierId = Convert.ToInt32(BookRequest.AgentSupplierMapping.Where(x => x.SupplierCode.ToUpper() == ((HotelBookingEngine.HotelSource1)BookRequest.Accommodation.SourceId).ToString()).FirstOrDefault().SupplierId);
                 hotel.SupplierName = ((HotelBookingEngine.HotelSource)Convert.ToInt32(BookRequest.Accommodation.RoomTypeCode.Split('|')[BookRequest.Accommodation.RoomTypeCode.Split('|').Length - 2])).ToString();
                 hotel.CheckInTime = Room.CheckInTime == null ? "02:00PM" : Room.CheckInTime;
                 hotel.CheckOutTime = Room.CheckOutTime == null ? "10:00AM" : Room.CheckOutTime;
@@ -769,7 +768,7 @@ namespace Handler
         {
 
             string result = string.Empty;
-            result = Core.Audit.FetchHotelXml("Rooms/ParseRS_" + BookRequest.TraceId + "_" + ((HotelBookingEngine.HotelSource)((HotelBookingEngine.HotelRefType)(BookRequest).Accommodation).SourceId).ToString(), "");
+            result = Core.Audit.FetchHotelXml("Rooms/ParseRS_" + BookRequest.TraceId + "_" + ((HotelBookingEngine.HotelSource)BookRequest.Accommodation.SourceId).ToString(), "");
             if (!string.IsNullOrEmpty(result))
             {
                 HotelRoomRS Room = Common.Deserialize<HotelRoomRS>(result);
@@ -801,9 +800,9 @@ namespace Handler
                 HB.ServiceName = Room.HotelName;
                 HB.StarRating = Room.StarRating;
                 HB.StartDate = BookRequest.StayDateRange.Start;
-                HB.SupplierId = Convert.ToInt32(BookRequest.AgentSupplierMapping.Where(x => x.SupplierCode.ToUpper() == ((HotelBookingEngine.HotelSource1)((HotelBookingEngine.HotelRefType)(BookRequest.Accommodation)).SourceId).ToString()).FirstOrDefault().SupplierId);
-                HB.SupplierName = ((HotelBookingEngine.HotelSource)((HotelBookingEngine.HotelRefType)(BookRequest.Accommodation)).SourceId).ToString();
-                HB.SupplierRefNo = HB.APIReferenceNo = ((HotelBookingEngine.HotelRefType)(BookRequest.Accommodation)).SourceId.ToString() + "^" + ((HotelBookingEngine.HotelSource)((HotelBookingEngine.HotelRefType)(BookRequest.Accommodation)).SourceId).ToString() + "^" + BookResponse.SupplierRef;
+                HB.SupplierId = Convert.ToInt32(BookRequest.AgentSupplierMapping.Where(x => x.SupplierCode.ToUpper() == ((HotelBookingEngine.HotelSource1)BookRequest.Accommodation.SourceId).ToString()).FirstOrDefault().SupplierId);
+                HB.SupplierName = ((HotelBookingEngine.HotelSource)BookRequest.Accommodation.SourceId).ToString();
+                HB.SupplierRefNo = HB.APIReferenceNo = BookRequest.Accommodation.SourceId.ToString() + "^" + ((HotelBookingEngine.HotelSource)BookRequest.Accommodation.SourceId).ToString() + "^" + BookResponse.SupplierRef;
 
 
                 for (int i = 0; i <= BookRequest.Rooms.Count() - 1; i++)
@@ -856,7 +855,7 @@ namespace Handler
             try
             {
                 string hotelRoom = string.Empty;
-                hotelRoom = Core.Audit.FetchHotelXml("Rooms/ParseRS_" + BookingRQ.TraceId + "_" + ((HotelBookingEngine.HotelSource)((HotelBookingEngine.HotelRefType)(BookingRQ.Accommodation)).SourceId).ToString(), "");
+                hotelRoom = Core.Audit.FetchHotelXml("Rooms/ParseRS_" + BookingRQ.TraceId + "_" + ((HotelBookingEngine.HotelSource)BookingRQ.Accommodation.SourceId).ToString(), "");
 
                 HotelRoomRS Room = Common.Deserialize<HotelRoomRS>(hotelRoom);
                 RoomsType roomType = Room.RoomTypes.Where(r => r.RoomTypeCode.ToString().Split('|')[0] == BookingRQ.Accommodation.RoomTypeCode.ToString().Split('|')[0]).FirstOrDefault();
@@ -1159,7 +1158,7 @@ namespace Handler
                             break;
                         case "CheckRatesRQ":
                             HotelBookingEngine.CheckRatesRQ check = Common.Deserialize<HotelBookingEngine.CheckRatesRQ>(result);
-                            if (((HotelBookingEngine.HotelBookRQ)check).Rooms.Count() == count)
+                            if (check.Rooms.Count() == count)
                                 return true;
                             break;
                         case "HotelBookRQ":
