@@ -153,7 +153,7 @@ namespace Handler
                             break;
                         case "GetSupplierIdBySourceId":
                             GetSupplierIdBySourceId supplierSourceIdRequest = Common.Deserialize<GetSupplierIdBySourceId>(pRequest);
-                            result = Helper.GetAgentSupplierMapping(supplierSourceIdRequest.AgentId).Where(x => x.SupplierCode.ToUpper() == ((HotelSource1)Convert.ToInt32(supplierSourceIdRequest.SourceId)).ToString()).FirstOrDefault().SupplierId.ToString();
+                            result = Helper.GetAgentSupplierMapping(supplierSourceIdRequest.AgentId).Where(x => x.SupplierCode.ToUpper() == ((HotelSource1)supplierSourceIdRequest.SourceId).ToString()).FirstOrDefault().SupplierId.ToString();
                             break;
                     }
                 }
@@ -200,8 +200,8 @@ namespace Handler
                     {
                         HotelCity cityResult = new HotelCity();
                         timer1.Start();
-                        pRequest.Request.HotelCity = cityResult.Load(Convert.ToInt32(pRequest.Request.HotelCity.GTCityId),
-                            Convert.ToInt32(pRequest.Request.HotelCity.DestinationId), (pRequest.Request.HotelRef != null && !string.IsNullOrEmpty(pRequest.Request.HotelRef.HotelId)) ? (pRequest.Request.HotelRef.HotelId.ToString().Contains('|') ? pRequest.EchoToken.ToString().ToUpper() == "PRICE" ? Convert.ToInt32(pRequest.Request.HotelRef.HotelId.ToString().Split('|')[0] == "" ? "0" : pRequest.Request.HotelRef.HotelId.ToString().Split('|')[0]) : 0 : Convert.ToInt32(pRequest.Request.HotelRef.HotelId)) : 0, "");
+                        pRequest.Request.HotelCity = cityResult.Load(pRequest.Request.HotelCity.GTCityId,
+                            pRequest.Request.HotelCity.DestinationId, (pRequest.Request.HotelRef != null && !string.IsNullOrEmpty(pRequest.Request.HotelRef.HotelId)) ? (pRequest.Request.HotelRef.HotelId.Contains('|') ? pRequest.EchoToken.ToUpper() == "PRICE" ? Convert.ToInt32(pRequest.Request.HotelRef.HotelId.Split('|')[0] == "" ? "0" : pRequest.Request.HotelRef.HotelId.Split('|')[0]) : 0 : Convert.ToInt32(pRequest.Request.HotelRef.HotelId)) : 0, "");
                         timer1.Stop();
                         Audit.SaveClient(pRequest.TraceId + "_Timer", "city Load " + timer1.ElapsedMilliseconds.ToString(), pRequest.TraceId);
                     }
@@ -225,7 +225,7 @@ namespace Handler
                     {
                         pRequest.AgentSupplierMapping = pRequest.AgentSupplierMapping.Where(m => m.SupplierCode == ((HotelBookingEngine.HotelSource1)pRequest.Request.HotelRef.SourceId).ToString()).ToList();
                     }
-                    bool restrictedSupplierCheck = ConfigurationManager.AppSettings["IsRestrictedSuppliersCheckEnabled"].ToString().Equals("true", StringComparison.OrdinalIgnoreCase);
+                    bool restrictedSupplierCheck = ConfigurationManager.AppSettings["IsRestrictedSuppliersCheckEnabled"].Equals("true", StringComparison.OrdinalIgnoreCase);
 
                     timer1.Restart();
                     pRequest.Markup = Helper.GetMarkup(pRequest.Agent.MarkupLevel);
@@ -271,7 +271,7 @@ namespace Handler
         public string CheckRates(CheckRatesRQ checkRequest)
         {
 
-            checkRequest.Accommodation.SourceId = Convert.ToInt32(checkRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('^')[checkRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('^').Length - 1].Split('|')[checkRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('^')[checkRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('^').Length - 1].Split('|').Length - 2].ToString());
+            checkRequest.Accommodation.SourceId = Convert.ToInt32(checkRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('^')[checkRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('^').Length - 1].Split('|')[checkRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('^')[checkRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('^').Length - 1].Split('|').Length - 2]);
             string result = string.Empty;
             try
             {
@@ -297,7 +297,7 @@ namespace Handler
         public string Book(HotelBookRQ BookRequest)
         {
 
-            BookRequest.Accommodation.SourceId = Convert.ToInt32(BookRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('|')[BookRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('|').Length - 2].ToString());
+            BookRequest.Accommodation.SourceId = Convert.ToInt32(BookRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('|')[BookRequest.Accommodation.RoomTypeCode.Replace("{", "|").Split('|').Length - 2]);
 
             string result = string.Empty;
             string FileBookingId = string.Empty;
@@ -608,7 +608,7 @@ namespace Handler
                     else
                         mInfo.FileBookingId = null;
                     mInfo.Address = BookRequest.MHLInfo.Address;
-                    mInfo.AgencyId = Convert.ToInt32(BookRequest.Agent.AgencyId);
+                    mInfo.AgencyId = BookRequest.Agent.AgencyId;
                     mInfo.AgentId = Convert.ToInt32(BookRequest.Agent.AgentId);
                     mInfo.CityCode = BookRequest.MHLInfo.CityCode;
                     mInfo.DirectClientId = BookRequest.MHLInfo.DirectClientId;
@@ -661,7 +661,7 @@ namespace Handler
                 hotel._address = Room.Address;
                 hotel._fax = Room.FaxNo;
                 hotel._hotelName = Room.HotelName;
-                hotel.SupplierId = Convert.ToInt32(BookRequest.AgentSupplierMapping.Where(x => x.SupplierCode.ToUpper() == ((HotelBookingEngine.HotelSource1)BookRequest.Accommodation.SourceId).ToString()).FirstOrDefault().SupplierId);
+                hotel.SupplierId = BookRequest.AgentSupplierMapping.Where(x => x.SupplierCode.ToUpper() == ((HotelBookingEngine.HotelSource1)BookRequest.Accommodation.SourceId).ToString()).FirstOrDefault().SupplierId;
                 hotel.SupplierName = ((HotelBookingEngine.HotelSource)Convert.ToInt32(BookRequest.Accommodation.RoomTypeCode.Split('|')[BookRequest.Accommodation.RoomTypeCode.Split('|').Length - 2])).ToString();
                 hotel.CheckInTime = Room.CheckInTime == null ? "02:00PM" : Room.CheckInTime;
                 hotel.CheckOutTime = Room.CheckOutTime == null ? "10:00AM" : Room.CheckOutTime;
@@ -673,7 +673,7 @@ namespace Handler
 
                 var roomDecode = HotelBookingEngine.EncryptDecryptData.Decode(roomType.RoomTypeCode.Split('|')[roomType.RoomTypeCode.Split('|').Length - 1]).Split('|');
                 hotel.SupplierAmount = Convert.ToDecimal(roomDecode[0]);
-                hotel.SupplierCurrency = roomDecode.Length > 1 ? roomDecode[1].ToString() : "";
+                hotel.SupplierCurrency = roomDecode.Length > 1 ? roomDecode[1] : "";
                 decimal conversionfactor = 1;
                 if (BookRequest.GeneralInfo.RequestedCurrency.ToUpper() != hotel.SupplierCurrency.ToUpper())
                     conversionfactor = BookRequest.CurrencyConversion.Where(x => x.FromCurrency == hotel.SupplierCurrency.ToUpper()).FirstOrDefault().CurrentConversionFactor;
@@ -800,7 +800,7 @@ namespace Handler
                 HB.ServiceName = Room.HotelName;
                 HB.StarRating = Room.StarRating;
                 HB.StartDate = BookRequest.StayDateRange.Start;
-                HB.SupplierId = Convert.ToInt32(BookRequest.AgentSupplierMapping.Where(x => x.SupplierCode.ToUpper() == ((HotelBookingEngine.HotelSource1)BookRequest.Accommodation.SourceId).ToString()).FirstOrDefault().SupplierId);
+                HB.SupplierId = BookRequest.AgentSupplierMapping.Where(x => x.SupplierCode.ToUpper() == ((HotelBookingEngine.HotelSource1)BookRequest.Accommodation.SourceId).ToString()).FirstOrDefault().SupplierId;
                 HB.SupplierName = ((HotelBookingEngine.HotelSource)BookRequest.Accommodation.SourceId).ToString();
                 HB.SupplierRefNo = HB.APIReferenceNo = BookRequest.Accommodation.SourceId.ToString() + "^" + ((HotelBookingEngine.HotelSource)BookRequest.Accommodation.SourceId).ToString() + "^" + BookResponse.SupplierRef;
 
@@ -810,7 +810,7 @@ namespace Handler
                     HB.TotalPax += BookRequest.Rooms[i].TotalAdult + BookRequest.Rooms[i].TotalChild;
                 }
                 HB.Type = "Accommodation";
-                HB.Check = Char.Parse("i");
+                HB.Check = 'i';
                 result = myHubService.UpdateHoldBooking("<hub-username>", "<hub-password>", HB);
                 if (result.Contains("HoldBookingId"))
                 {
@@ -858,7 +858,7 @@ namespace Handler
                 hotelRoom = Core.Audit.FetchHotelXml("Rooms/ParseRS_" + BookingRQ.TraceId + "_" + ((HotelBookingEngine.HotelSource)BookingRQ.Accommodation.SourceId).ToString(), "");
 
                 HotelRoomRS Room = Common.Deserialize<HotelRoomRS>(hotelRoom);
-                RoomsType roomType = Room.RoomTypes.Where(r => r.RoomTypeCode.ToString().Split('|')[0] == BookingRQ.Accommodation.RoomTypeCode.ToString().Split('|')[0]).FirstOrDefault();
+                RoomsType roomType = Room.RoomTypes.Where(r => r.RoomTypeCode.Split('|')[0] == BookingRQ.Accommodation.RoomTypeCode.Split('|')[0]).FirstOrDefault();
 
                 sb.Append("<table width='950' cellpadding='0' cellspacing='0' border='0' style='border:1px solid #19499c'>");
 
@@ -883,7 +883,7 @@ namespace Handler
                 sb.Append("</td>");
                 sb.Append("<td align='left' style='font-weight:bold;font-size:12px;color:#03060d;padding:5px 7px'>Agency Name:</td>");
                 sb.Append("<td align='left' style='font-weight:normal;font-size:12px;color:#03060d;padding:5px 7px'>");
-                sb.Append(textinfo.ToTitleCase(BookingRQ.Agent.AgencyName.ToString().Trim()));
+                sb.Append(textinfo.ToTitleCase(BookingRQ.Agent.AgencyName.Trim()));
                 sb.Append("</td>");
                 sb.Append("<td align='left' style='font-weight:bold;font-size:12px;color:#03060d;padding:5px 7px'>Booked By:</td>");
                 sb.Append("<td align='left' style='font-weight:normal;font-size:12px;color:#03060d;padding:5px 7px'>");
