@@ -31,8 +31,7 @@ namespace Handler
                 System.Xml.XmlDocument xmlDoc = new System.Xml.XmlDocument();
                 string requestType = string.Empty;
 
-                Guid traceid = Guid.NewGuid();
-                string guid = traceid.ToString();
+                string guid = Guid.NewGuid().ToString();
 
                 try
                 {
@@ -47,7 +46,6 @@ namespace Handler
                             HotelSearchRQ searchRequest = Common.Deserialize<HotelSearchRQ>(pRequest);
 
 
-                            Stopwatch timer = System.Diagnostics.Stopwatch.StartNew();
                             Stopwatch timer1 = new Stopwatch();
                             timer1.Start();
                             if (ValidateSearchRequest(searchRequest, ref result))
@@ -114,8 +112,7 @@ namespace Handler
                                 result = Cancel(CancelRequest);
                             else
                             {
-                                string ErrorMsg = "Credentials Not Matched";
-                                result = Helper.SerializeError(ErrorMsg, default(System.Guid).ToString());
+                                result = Helper.SerializeError("Credentials Not Matched", default(System.Guid).ToString());
                             }
                             Audit.SaveClient(CancelRequest.TraceId, result, "CancelRS");
 
@@ -182,7 +179,6 @@ namespace Handler
             string result = string.Empty;
             try
             {
-                Stopwatch timer = System.Diagnostics.Stopwatch.StartNew();
                 Stopwatch timer1 = new Stopwatch();
                 pRequest.context = System.Web.HttpContext.Current;
 
@@ -586,8 +582,7 @@ namespace Handler
 
         private string SaveBooking(HotelBookRQ BookRequest)
         {
-            string result = string.Empty;
-            result = Audit.FetchHotelXml("Rooms/ParseRS_" + BookRequest.TraceId + "_" + ((HotelBookingEngine.HotelSource)BookRequest.Accommodation.SourceId).ToString(), "");
+            string result = Audit.FetchHotelXml("Rooms/ParseRS_" + BookRequest.TraceId + "_" + ((HotelBookingEngine.HotelSource)BookRequest.Accommodation.SourceId).ToString(), "");
 
             if (!string.IsNullOrEmpty(result))
             {
@@ -732,9 +727,7 @@ namespace Handler
 
                 hotel.AgencyReference = BookRequest.AgencyBookingRef;
 
-                var cnxdeadline = hotel.AgentMinCnxDate;
-
-                if (!(!(cnxdeadline > DateTime.Now) && nonrefundable != false && !BookRequest.Agent.IsAllowBookingUnderCancellation) || checkCreditLimit(BookRequest))
+                if (hotel.AgentMinCnxDate > DateTime.Now || !nonrefundable || BookRequest.Agent.IsAllowBookingUnderCancellation || checkCreditLimit(BookRequest))
                 {
                     if (!string.IsNullOrEmpty(BookRequest.FileBookingId) && Regex.Matches(BookRequest.FileBookingId, "[a-zA-Z]").Count > 0)
                     {
@@ -767,8 +760,7 @@ namespace Handler
         private void IUHoldBooking(HotelBookRQ BookRequest, ref HotelBookRS BookResponse)
         {
 
-            string result = string.Empty;
-            result = Core.Audit.FetchHotelXml("Rooms/ParseRS_" + BookRequest.TraceId + "_" + ((HotelBookingEngine.HotelSource)BookRequest.Accommodation.SourceId).ToString(), "");
+            string result = Core.Audit.FetchHotelXml("Rooms/ParseRS_" + BookRequest.TraceId + "_" + ((HotelBookingEngine.HotelSource)BookRequest.Accommodation.SourceId).ToString(), "");
             if (!string.IsNullOrEmpty(result))
             {
                 HotelRoomRS Room = Common.Deserialize<HotelRoomRS>(result);
@@ -842,8 +834,7 @@ namespace Handler
             }
             catch (Exception ex)
             {
-                Guid guidObj = default(System.Guid);
-                Core.Audit.Add(guidObj.ToString(), Core.EventType.Exception.ToString(), ex.Message, ex.ToString());
+                Core.Audit.Add(default(System.Guid).ToString(), Core.EventType.Exception.ToString(), ex.Message, ex.ToString());
             }
             return "File Deleted";
         }
@@ -854,8 +845,7 @@ namespace Handler
             TextInfo textinfo = new CultureInfo("en-US", false).TextInfo;
             try
             {
-                string hotelRoom = string.Empty;
-                hotelRoom = Core.Audit.FetchHotelXml("Rooms/ParseRS_" + BookingRQ.TraceId + "_" + ((HotelBookingEngine.HotelSource)BookingRQ.Accommodation.SourceId).ToString(), "");
+                string hotelRoom = Core.Audit.FetchHotelXml("Rooms/ParseRS_" + BookingRQ.TraceId + "_" + ((HotelBookingEngine.HotelSource)BookingRQ.Accommodation.SourceId).ToString(), "");
 
                 HotelRoomRS Room = Common.Deserialize<HotelRoomRS>(hotelRoom);
                 RoomsType roomType = Room.RoomTypes.Where(r => r.RoomTypeCode.Split('|')[0] == BookingRQ.Accommodation.RoomTypeCode.Split('|')[0]).FirstOrDefault();
