@@ -420,10 +420,10 @@ namespace Handler
 
                             if (!string.IsNullOrEmpty(result) && (result.ToLower().Contains("confirmed") || result.ToLower().Contains("success") || result.ToLower().Contains("cancelled")))
                             {
-                                Handler.MyHubService.HoldBooking obj = new Handler.MyHubService.HoldBooking();
-                                obj.Check = 'd';
-                                obj.HoldBookingId = CancelRequest.HoldBookingId;
-                                result = myHubService.UpdateHoldBooking("<hub-username>", "<hub-password>", obj);
+                                Handler.MyHubService.HoldBooking holdBooking = new Handler.MyHubService.HoldBooking();
+                                holdBooking.Check = 'd';
+                                holdBooking.HoldBookingId = CancelRequest.HoldBookingId;
+                                result = myHubService.UpdateHoldBooking("<hub-username>", "<hub-password>", holdBooking);
                                 if (result.ToLower().Contains("success"))
                                 {
                                     CancelRequest.CancelStatus = "Success";
@@ -1076,8 +1076,8 @@ namespace Handler
                 sb.Append("</tr>");
                 sb.Append("</table>");
 
-                var myData = new MyHubServiceClient();
-                string result = myData.SendEmail("<hub-username>", "<hub-password>", "BookingCreation", "Booking Id - " + BookingRS.FileBookingId + " (agency.example)", sb.ToString(), BookingRQ.Agent.Email, "", "api.team@maker.example");
+                var myHubService = new MyHubServiceClient();
+                string result = myHubService.SendEmail("<hub-username>", "<hub-password>", "BookingCreation", "Booking Id - " + BookingRS.FileBookingId + " (agency.example)", sb.ToString(), BookingRQ.Agent.Email, "", "api.team@maker.example");
                 if (result.ToLower() == "success")
                 {
                     return true;
@@ -1104,8 +1104,8 @@ namespace Handler
             sb.Append("<b>FenreFen</b>");
             sb.Append("<br/>");
             sb.Append("Customer Services  Team");
-            var myData = new MyHubServiceClient();
-            var result = myData.SendEmail("<hub-username>", "<hub-password>", "BookingCreation", "Booking Id - : " + CancelRQ.FileBookingId + " Cancelled ( agency.example )", sb.ToString(), CancelRQ.Agent.Email, string.Empty, string.Empty);
+            var myHubService = new MyHubServiceClient();
+            var result = myHubService.SendEmail("<hub-username>", "<hub-password>", "BookingCreation", "Booking Id - : " + CancelRQ.FileBookingId + " Cancelled ( agency.example )", sb.ToString(), CancelRQ.Agent.Email, string.Empty, string.Empty);
             if (result.ToLower() == "success")
                 return true;
             else return false;
