@@ -117,8 +117,7 @@ namespace Handler
                     WCFCache.Current.Insert("ConversionRate", CurrencyConversionList, new TimeSpan(0, 24, 0, 0), true);
                 }
             }
-            List<CurrencyConversion> CurrencyConversionResult = CurrencyConversionList.Where(x => x.ToCurrency == ToCurrency).ToList();
-            return CurrencyConversionResult;
+            return CurrencyConversionList.Where(x => x.ToCurrency == ToCurrency).ToList();
         }
 
         public static string SerializeError(string ShortText, string TraceId)
@@ -131,8 +130,7 @@ namespace Handler
             rs.Error.Error[0].ShortText = ShortText;
             rs.Error.Error[0].RecordID = TraceId;
 
-            var RS = Core.Common.Serialize(rs);
-            return RS;
+            return Core.Common.Serialize(rs);
         }
 
         public static string GetCurrency(string CountryCode)

@@ -652,7 +652,7 @@ namespace Handler
                 hotel._phoneNo1 = Room.PhoneNo;
                 hotel.PostCode = Room.PostCode;
                 hotel._cityName = Room.CityName;
-                hotel.CountryName = Room.CountryName.ToLower().Replace("sri lanka", "srilanka").ToLower();
+                hotel.CountryName = Room.CountryName.ToLower().Replace("sri lanka", "srilanka");
                 hotel._address = Room.Address;
                 hotel._fax = Room.FaxNo;
                 hotel._hotelName = Room.HotelName;
